@@ -45,7 +45,16 @@ namespace LocalEmailAgentLauncher
         {
             try
             {
-                Process.Start(new ProcessStartInfo(DashboardUrl) { UseShellExecute = true });
+                // Mono cannot shell-execute a URL (it reports the URL as a missing file), so on
+                // Unix the desktop's opener is started directly.
+                if (Environment.OSVersion.Platform == PlatformID.Unix)
+                {
+                    Process.Start(new ProcessStartInfo("xdg-open", DashboardUrl) { UseShellExecute = false });
+                }
+                else
+                {
+                    Process.Start(new ProcessStartInfo(DashboardUrl) { UseShellExecute = true });
+                }
             }
             catch (Exception ex)
             {
@@ -108,6 +117,8 @@ namespace LocalEmailAgentLauncher
             agentProcess.StartInfo.EnvironmentVariables["PYTHONDONTWRITEBYTECODE"] = "1";
             // Without this, Exited is never raised and an unexpected stop would go unnoticed.
             agentProcess.EnableRaisingEvents = true;
+            // Raises Exited on the UI thread; Mono ends the message loop only from that thread.
+            agentProcess.SynchronizingObject = menu;
             agentProcess.Exited += new EventHandler(AgentProcessExited);
 
             try
@@ -125,8 +136,8 @@ namespace LocalEmailAgentLauncher
         }
 
         /// <summary>
-        /// Exited is raised on a thread-pool thread unless a SynchronizingObject is set, so this
-        /// handler does not run on the UI thread.
+        /// Exited is raised through the tray menu as SynchronizingObject, so this handler runs on
+        /// the UI thread.
         /// </summary>
         private void AgentProcessExited(object sender, EventArgs e)
         {
