@@ -118,6 +118,9 @@ namespace LocalEmailAgentLauncher
             // Without this, Exited is never raised and an unexpected stop would go unnoticed.
             agentProcess.EnableRaisingEvents = true;
             // Raises Exited on the UI thread; Mono ends the message loop only from that thread.
+            // Windows marshals through the menu only once it has a handle, and an unshown menu has
+            // none, so reading Handle creates it here on the UI thread.
+            IntPtr menuHandle = menu.Handle;
             agentProcess.SynchronizingObject = menu;
             agentProcess.Exited += new EventHandler(AgentProcessExited);
 
