@@ -122,7 +122,7 @@ namespace LocalEmailAgentLauncher
             // none, so reading Handle creates it here on the UI thread.
             IntPtr menuHandle = menu.Handle;
             agentProcess.SynchronizingObject = menu;
-            agentProcess.Exited += new EventHandler(AgentProcessExited);
+            agentProcess.Exited += AgentProcessExited;
 
             try
             {
